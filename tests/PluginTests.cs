@@ -94,7 +94,7 @@ public sealed class PluginTests : IDisposable
         string game = Directory.CreateTempSubdirectory().FullName;
         Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config"));
         File.WriteAllText(Path.Combine(game, "BepInEx", "config", PluginInfo.PLUGIN_GUID + ".cfg"), $"[Base Raid Timer]\n{line}\n");
-        ProcessStartInfo start = new ProcessStartInfo("dotnet", $"\"{typeof(Program).Assembly.Location}\" --seconds 0.3") { WorkingDirectory = game, RedirectStandardOutput = true };
+        ProcessStartInfo start = new ProcessStartInfo("dotnet", $"\"{typeof(Program).Assembly.Location}\" --seconds 1") { WorkingDirectory = game, RedirectStandardOutput = true };
         using Process example = Process.Start(start);
         string output = example.StandardOutput.ReadToEnd();
         example.WaitForExit();
