@@ -62,7 +62,7 @@ namespace Fusion
         public bool IsServer { get { return GameMode != GameMode.Client; } }
         public bool IsClient { get { return GameMode != GameMode.Server; } }
         public PlayerRef LocalPlayer { get { return GameMode == GameMode.Server ? None : new PlayerRef(0); } }
-        public IEnumerable<PlayerRef> ActivePlayers { get { return IsServer ? _peers.Keys.Append(LocalPlayer).Where(p => p != None) : new[] { LocalPlayer }; } }
+        public IEnumerable<PlayerRef> ActivePlayers { get { return _peers.Keys.Append(LocalPlayer).Where(p => p != None); } }
         /// <summary>The port a host or server listens on.</summary>
         public int Port { get; private set; }
 

@@ -26,12 +26,7 @@ public sealed class PluginTests : IDisposable
     static PluginTests()
     {
         if (Directory.Exists("BepInEx")) Directory.Delete("BepInEx", true);
-        TextWriter console = Console.Out;
-        StringWriter log = new StringWriter();
-        Console.SetOut(log);
-        Program.Load();
-        Console.SetOut(console);
-        Log = log.ToString();
+        Log = Printed(Program.Load);
     }
 
     public void Dispose()
@@ -126,12 +121,7 @@ public sealed class PluginTests : IDisposable
         NetworkRunner client = Peer(GameMode.Client, Mainframe.code.Networking.CurrentRunner.Port);
         client.SendReliableDataToServer(Packet(0, 0));
         client.SendReliableDataToServer(new byte[] { 1, 2, 3 });
-        TextWriter console = Console.Out;
-        StringWriter log = new StringWriter();
-        Console.SetOut(log);
-        Frame();
-        Console.SetOut(console);
-        Assert.Equal("[Game] reliable data from player 1: 01-02-03", log.ToString().Trim());
+        Assert.Equal("[Game] reliable data from player 1: 01-02-03", Printed(() => Frame()).Trim());
     }
 
     [Fact]
@@ -200,6 +190,16 @@ public sealed class PluginTests : IDisposable
         (string, string) shown = (entry.LocalizedName(), entry.Description);
         LocalizationApi.Language = "en";
         Assert.Equal(("Basisüberfall-Timer", "Zeigt die Zeit bis zum nächsten Basisüberfall neben der HUD-Uhr."), shown);
+    }
+
+    private static string Printed(Action action)
+    {
+        TextWriter console = Console.Out;
+        StringWriter printed = new StringWriter();
+        Console.SetOut(printed);
+        try { action(); }
+        finally { Console.SetOut(console); }
+        return printed.ToString();
     }
 
     private static void Frame(float seconds = 0.1f)
