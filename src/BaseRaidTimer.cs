@@ -34,7 +34,7 @@ namespace BaseRaidTimer
                 Log.LogInfo($"{I18n.Text("plugin.author_prefix")}IxtaVex(https://profile.example/id/author/)");
                 // Config is bound before patching, so ConfigManager.Enabled reads the stored value
                 // by the time any patched method runs.
-                ConfigManager.Bind(base.Config);
+                ConfigManager.Bind(Config);
                 RegisterSettings();
                 _harmony = new Harmony(PluginInfo.PLUGIN_GUID);
                 _harmony.PatchAll(Assembly.GetExecutingAssembly());
