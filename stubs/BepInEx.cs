@@ -71,7 +71,7 @@ namespace BepInEx.Configuration
     {
         private readonly string _path;
         private readonly Dictionary<(string, string), string> _stored = new Dictionary<(string, string), string>();
-        private readonly List<Func<string>> _entries = new List<Func<string>>();
+        private readonly List<string> _entries = new List<string>();
 
         public ConfigFile(string path)
         {
@@ -95,38 +95,18 @@ namespace BepInEx.Configuration
                     value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
             }
             catch (FormatException) { }
-            ConfigEntry<T> entry = new ConfigEntry<T>(this, value);
-            _entries.Add(() =>
-            {
-                string text = Convert.ToString(entry.Value, CultureInfo.InvariantCulture);
-                return $"[{section}]\n\n## {configDescription?.Description}\n{key} = {(entry.Value is bool ? text.ToLowerInvariant() : text)}\n";
-            });
-            Save();
-            return entry;
-        }
-
-        internal void Save()
-        {
+            string shown = Convert.ToString(value, CultureInfo.InvariantCulture);
+            _entries.Add($"[{section}]\n\n## {configDescription?.Description}\n{key} = {(value is bool ? shown.ToLowerInvariant() : shown)}\n");
             Directory.CreateDirectory(Path.GetDirectoryName(_path));
-            File.WriteAllText(_path, string.Join("\n", _entries.Select(e => e())));
+            File.WriteAllText(_path, string.Join("\n", _entries));
+            return new ConfigEntry<T>(value);
         }
     }
 
     public sealed class ConfigEntry<T>
     {
-        private readonly ConfigFile _file;
-        private T _value;
+        internal ConfigEntry(T value) { Value = value; }
 
-        internal ConfigEntry(ConfigFile file, T value)
-        {
-            _file = file;
-            _value = value;
-        }
-
-        public T Value
-        {
-            get { return _value; }
-            set { _value = value; _file.Save(); }
-        }
+        public T Value { get; }
     }
 }
